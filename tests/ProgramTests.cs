@@ -13,5 +13,18 @@ public class ProgramTests {
         Assert.True(new FileInfo(png).Length > 0);
     }
 
+    [Theory, InlineData("--auto-test"), InlineData("--vi-ko-test"), InlineData("--multiline-test")]
+    public void TranslationCheckWritesPass(string check) {
+        string output = Path.GetTempFileName();
+        Assert.Equal(0, Ui.Program(check, output));
+        Assert.StartsWith("PASS", File.ReadAllText(output));
+    }
+
+    [Fact] public void WebTestImportsTheGoogleResult() {
+        string output = Path.GetTempFileName();
+        Assert.Equal(0, Ui.Program("--web-test", output));
+        Assert.Equal("{\"text\":\"Hello.\",\"ok\":true}", File.ReadAllText(output));
+    }
+
     [Fact] public void WindowTestPasses() { Assert.Equal(0, Ui.Program("--window-test")); }
 }
