@@ -51,7 +51,7 @@ static class Native {
     }
 }
 class Config { public int Mods=Native.MOD_CONTROL,Key=(int)Keys.B,Interval=30; public bool Physical=true; public bool AutoEnglish=false; public int HangulMethod=0; public bool StripVietnamese=false; public List<Phrase> Phrases=null; }
-class Phrase { public string Label, Text; public string[] Translations; }
+class Phrase { public string Label, Text; public string[] Translations; public override string ToString(){return Label;} }
 static class Skin {public static Font Font(float size){foreach(string name in new[]{"Malgun Gothic", "Noto Sans KR", "Segoe UI"}){if(System.Drawing.FontFamily.Families.Any(f=>f.Name==name) || name=="Segoe UI")return new Font(name,size,FontStyle.Regular);}return new Font(SystemFonts.DefaultFont.FontFamily,size,FontStyle.Regular);}}
 class BufferedTable:TableLayoutPanel{public BufferedTable(){DoubleBuffered=true;}}
 class BufferedFlow:FlowLayoutPanel{public BufferedFlow(){DoubleBuffered=true;}}

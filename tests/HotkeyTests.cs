@@ -5,7 +5,7 @@ using Xunit;
 
 public class HotkeyTests {
     // An xterm whose input goes to a file as it is typed; the window manager makes it the active window.
-    static async Task<string> TypeIntoXterm(Translator w, string text) {
+    internal static async Task<string> TypeIntoXterm(Translator w, string text) {
         string file = Path.GetTempFileName();
         w.Get<System.Windows.Forms.TextBox>("result").Text = text;
         await Ui.Until(() => w.Get<bool>("registered"), () => "hotkey registered");

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
+using System.Linq;
 using System.IO;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
@@ -16,6 +18,30 @@ static class Ui {
     // The window's own fields and methods, private as the program keeps them.
     public static T Get<T>(this Translator w, string name) { return (T)typeof(Translator).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(w); }
     public static object Call(this Translator w, string name, params object[] args) { return typeof(Translator).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static).Invoke(w, args); }
+    public static object Static(string name) { return ((Translator)null).Call(name); }
+
+    public static IEnumerable<T> All<T>(this Control root) where T : Control { foreach (Control c in root.Controls) { if (c is T) yield return (T)c; foreach (var inner in c.All<T>()) yield return inner; } }
+    public static void ClickButton(this Control root, string text) { root.All<Button>().First(b => b.Text == text).PerformClick(); }
+    public static void Press(Control control, Keys keys) { typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(control, new object[] { new KeyEventArgs(keys) }); }
+    public static string MessageText(Form box) { return (string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box); }
+
+    // Calls open, which shows a modal dialog, and does act on that dialog once it is up; true when act closed it (else it is closed here).
+    public static bool Dialog(Action open, Action<Form> act) {
+        int before = Application.OpenForms.Count; bool closed = false, closedByAct = false; ExceptionDispatchInfo error = null;
+        var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += (o, e) => {
+            if (Application.OpenForms.Count <= before) return;
+            timer.Dispose();
+            var d = Application.OpenForms[Application.OpenForms.Count - 1];
+            d.FormClosing += (s, a) => closed = true;
+            try { act(d); } catch (Exception x) { error = ExceptionDispatchInfo.Capture(x); }
+            closedByAct = closed;
+            if (!closed) d.Close();
+        };
+        timer.Start(); open();
+        error?.Throw();
+        return closedByAct;
+    }
 
     // Mono posts every await of a window to the thread that made the first control, so one UI thread serves all tests.
     static readonly Control Loop = StartLoop();
@@ -25,6 +51,8 @@ static class Ui {
         thread.SetApartmentState(ApartmentState.STA); thread.Start(); ready.Wait();
         return loop;
     }
+
+    public static void Run(Action<Translator> job, string settings = null) { Run(w => { job(w); return Task.CompletedTask; }, settings); }
 
     public static void Run(Func<Translator, Task> job, string settings = null) {
         Directory.CreateDirectory(Path.GetDirectoryName(Settings));
