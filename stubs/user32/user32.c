@@ -168,8 +168,9 @@ unsigned SendInput(unsigned n, INPUT *inputs, int size) {
     if (!begin()) return 0;
     unsigned sent = 0;
     for (unsigned i = 0; i < n; i++) {
-        KEYBDINPUT *k = &((INPUT *)((char *)inputs + (size_t)i * size))->u.ki;
-        if (((INPUT *)((char *)inputs + (size_t)i * size))->type != 1) continue;
+        INPUT *input = (INPUT *)((char *)inputs + (size_t)i * size);
+        KEYBDINPUT *k = &input->u.ki;
+        if (input->type != 1) continue;
         KeyCode code;
         if (k->flags & KEYEVENTF_UNICODE) code = spare_keycode(k->scan < 0x100 ? k->scan : 0x1000000 | k->scan);
         else if (k->flags & KEYEVENTF_SCANCODE) code = (k->flags & KEYEVENTF_EXTENDEDKEY) && k->scan == 0x38 ? 108 : k->scan + 8;
