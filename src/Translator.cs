@@ -290,7 +290,7 @@ class Translator : Form {
         string json=await web.CoreWebView2.ExecuteScriptAsync("(()=>Array.from(document.querySelectorAll('span[jsname=\"W297wb\"]')).map(e=>e.innerText).filter(t=>t&&t.trim()).join(' ').trim())()");
         return Json.Deserialize<string>(json)??"";
     }
-    async void ImportClipboard(){
+    async void ImportGoogleResult(){
         try{
             string text=await ReadGoogleResult();
             if(text.Length==0){Status("번역 결과를 찾지 못했습니다. 구글 창에서 번역 완료를 확인하거나 결과를 복사해 아래 칸에 Ctrl+V로 넣으세요.");return;}
@@ -349,7 +349,7 @@ class Translator : Form {
         var save=Button("입력 설정 저장",true);save.Click+=(o,e)=>{Native.UnregisterHotKey(Handle,1);registered=false;registrationAttempted=false;if(!Native.RegisterHotKey(Handle,2,(uint)(mods|Native.MOD_NOREPEAT),(uint)k)){MessageBox.Show(d,"다른 프로그램에서 사용 중인 조합입니다.");return;}Native.UnregisterHotKey(Handle,2);cfg.Mods=mods;cfg.Key=k;cfg.Interval=(int)speed.Value;cfg.Physical=mode.SelectedIndex==0;cfg.AutoEnglish=autoIme.Checked;cfg.HangulMethod=imeMethod.SelectedIndex;cfg.StripVietnamese=strip.Checked;try{Save();quickStrip.Checked=cfg.StripVietnamese;RefreshHotkey();Status("입력 설정을 저장했습니다.");d.Close();}catch{MessageBox.Show(d,"설정 파일을 저장하지 못했습니다.");}};t.Controls.Add(save);
 
         var w=new BufferedTable{Dock=DockStyle.Fill,Padding=new Padding(20),ColumnCount=1,RowCount=5};webTab.Controls.Add(w);foreach(int r in new[]{140,48,48,48,80})w.RowStyles.Add(new RowStyle(SizeType.Absolute,r));w.Controls.Add(Label("무료 Google 번역 웹페이지를 프로그램 안에서 사용합니다.\nAPI 연결·카드·개인 계정 등록이 필요 없습니다.\n인터넷 연결은 필요합니다.\n\n번역하기를 누르면 현재 구글 결과를 자동으로 읽습니다.\n구글 페이지가 바뀌면 결과 가져오기 기능 수정이 필요할 수 있습니다.\n입력한 문장은 Google로 전송됩니다.",10));
-        var webOpen=Button("현재 원문을 외부 브라우저에서 번역",false);webOpen.Click+=(o,e)=>OpenBrowser(GoogleUrl());w.Controls.Add(webOpen);var webImport=Button("구글 창의 결과 다시 가져오기",false);webImport.Click+=(o,e)=>{d.Close();ImportClipboard();};w.Controls.Add(webImport);var edgeInfo=Button("Microsoft WebView2 공식 설치 안내",false);edgeInfo.Click+=(o,e)=>OpenBrowser("https://developer.microsoft.com/en-us/microsoft-edge/webview2/");w.Controls.Add(edgeInfo);w.Controls.Add(Label("화면이 비어 있으면 인터넷과 WebView2 설치 상태를 확인하세요.\n이 프로그램은 구글과 별개로 제작된 pellador 게임 입력 도구입니다.\n복사한 문장과 번역 결과는 자동으로 파일에 저장하지 않습니다.",10));
+        var webOpen=Button("현재 원문을 외부 브라우저에서 번역",false);webOpen.Click+=(o,e)=>OpenBrowser(GoogleUrl());w.Controls.Add(webOpen);var webImport=Button("구글 창의 결과 다시 가져오기",false);webImport.Click+=(o,e)=>{d.Close();ImportGoogleResult();};w.Controls.Add(webImport);var edgeInfo=Button("Microsoft WebView2 공식 설치 안내",false);edgeInfo.Click+=(o,e)=>OpenBrowser("https://developer.microsoft.com/en-us/microsoft-edge/webview2/");w.Controls.Add(edgeInfo);w.Controls.Add(Label("화면이 비어 있으면 인터넷과 WebView2 설치 상태를 확인하세요.\n이 프로그램은 구글과 별개로 제작된 pellador 게임 입력 도구입니다.\n복사한 문장과 번역 결과는 자동으로 파일에 저장하지 않습니다.",10));
         if(Environment.GetCommandLineArgs().Contains("--settings-test")){var capture=new System.Windows.Forms.Timer{Interval=400};capture.Tick+=(o,e)=>{capture.Stop();using(var img=new Bitmap(d.Width,d.Height)){d.DrawToBitmap(img,new Rectangle(0,0,d.Width,d.Height));img.Save(Environment.GetCommandLineArgs()[2]);}d.Close();};capture.Start();}
         d.ShowDialog(this);}}
 }
