@@ -10,8 +10,8 @@ static class Native {
     public const int WM_HOTKEY=0x312,INPUT_KEYBOARD=1,KEYEVENTF_EXTENDEDKEY=1,KEYEVENTF_KEYUP=2,KEYEVENTF_UNICODE=4,KEYEVENTF_SCANCODE=8,MOD_ALT=1,MOD_CONTROL=2,MOD_SHIFT=4,MOD_NOREPEAT=0x4000,WS_EX_TOOLWINDOW=0x80;
     [DllImport("user32.dll")] public static extern bool RegisterHotKey(IntPtr h,int id,uint mods,uint vk); [DllImport("user32.dll")] public static extern bool UnregisterHotKey(IntPtr h,int id);[DllImport("user32.dll")] public static extern uint SendInput(uint n,INPUT[] inputs,int size);
     [DllImport("user32.dll")] public static extern IntPtr GetForegroundWindow();[DllImport("user32.dll")] public static extern bool IsWindow(IntPtr h); [DllImport("user32.dll")] public static extern short GetAsyncKeyState(int vk);[DllImport("user32.dll")] public static extern uint GetWindowThreadProcessId(IntPtr h,out uint p);[DllImport("user32.dll")] public static extern int GetWindowText(IntPtr h,StringBuilder s,int n);
-    [StructLayout(LayoutKind.Sequential)] public struct INPUT{public uint type;public INPUTNATIVE u;}
-    [StructLayout(LayoutKind.Explicit)] public struct INPUTNATIVE{[FieldOffset(0)] public MOUSEINPUT mi;[FieldOffset(0)] public KEYBDINPUT ki;}
+    [StructLayout(LayoutKind.Sequential)] public struct INPUT{public uint type;public INPUTUNION u;}
+    [StructLayout(LayoutKind.Explicit)] public struct INPUTUNION{[FieldOffset(0)] public MOUSEINPUT mi;[FieldOffset(0)] public KEYBDINPUT ki;}
     [StructLayout(LayoutKind.Sequential)] public struct KEYBDINPUT {public ushort vk;public ushort scan;public uint flags;public uint time;public IntPtr extra;}
     [StructLayout(LayoutKind.Sequential)] public struct MOUSEINPUT {public int dx,dy;public uint mouseData,flags,time;public IntPtr extra;}
     public static string Title(IntPtr h){StringBuilder b=new StringBuilder(256);GetWindowText(h,b,256);return b.ToString();}
