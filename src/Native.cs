@@ -17,7 +17,7 @@ static class Native {
     public static string Title(IntPtr h){StringBuilder b=new StringBuilder(256);GetWindowText(h,b,256);return b.ToString();}
     public static INPUT ScanKey(ushort scan,bool up){INPUT i=new INPUT();i.type=INPUT_KEYBOARD;i.u.ki.scan=scan;i.u.ki.flags=(uint)((up?KEYEVENTF_KEYUP:0)|KEYEVENTF_SCANCODE);i.u.ki.time=0;return i;}
     public static INPUT VirtualKey(ushort vk,bool up){INPUT i=new INPUT();i.type=INPUT_KEYBOARD;i.u.ki.vk=vk;i.u.ki.flags=(uint)(up?KEYEVENTF_KEYUP:0);i.u.ki.time=0;return i;}
-    public static INPUT HangulInput(int method,bool up){if(method!=0)return VirtualKey(0x15,up);INPUT i=ScanKey(0x38,up);i.u.ki.flags|=KEYEVENTF_EXTENDEDKEY;return i;}
+    public static INPUT HangulInput(int method,bool up){if(method!=0)return VirtualKey((ushort)Keys.HangulMode,up);INPUT i=ScanKey(0x38,up);i.u.ki.flags|=KEYEVENTF_EXTENDEDKEY;return i;}
     public static void ToggleHangul(int method){SendInput(2,new[]{HangulInput(method,false),HangulInput(method,true)},Marshal.SizeOf(typeof(INPUT)));}
     public static bool Down(int vk){return (GetAsyncKeyState(vk)&0x8000)!=0;}
     public static string Keystrokes(char c)
