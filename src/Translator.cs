@@ -301,13 +301,13 @@ class Translator : Form {
     Label Label(string t,int size){return new Label{Text=t,Dock=DockStyle.Fill,TextAlign=ContentAlignment.MiddleLeft,ForeColor=Ink,Font=Skin.Font(size)};}
     Button Button(string t,bool primary){return new GameButton{Text=t,Dock=DockStyle.Fill,Margin=new Padding(4),Face=primary?Color.FromArgb(47,78,99):Color.FromArgb(43,60,75)};}
     TextBox Box(){return new TextBox{Dock=DockStyle.Fill,Multiline=true,AcceptsReturn=true,ScrollBars=ScrollBars.Vertical,BackColor=PanelColor,ForeColor=Ink,BorderStyle=BorderStyle.FixedSingle,Font=Skin.Font(12)};}
-    ComboBox Combo(string[] items){var c=new ComboBox{Dock=DockStyle.Fill,DropDownStyle=ComboBoxStyle.DropDownList,BackColor=PanelColor,ForeColor=Ink,Margin=new Padding(4,9,4,4),DrawMode=DrawMode.OwnerDrawFixed,ItemHeight=40};c.DrawItem+=(o,e)=>{using(var b=new SolidBrush(PanelColor))e.Graphics.FillRectangle(b,e.Bounds);int i=e.Index>=0?e.Index:c.SelectedIndex;if(i>=0)using(var b=new SolidBrush(Ink))e.Graphics.DrawString(((ComboBox)o).Items[i].ToString(),((ComboBox)o).Font,b,e.Bounds.X+8,e.Bounds.Y+8);};c.Items.AddRange(items);c.SelectedIndex=0;return c;}
+    ComboBox Combo(string[] items){var c=new ComboBox{Dock=DockStyle.Fill,DropDownStyle=ComboBoxStyle.DropDownList,BackColor=PanelColor,ForeColor=Ink,Margin=new Padding(4,9,4,4),DrawMode=DrawMode.OwnerDrawFixed,ItemHeight=40};c.DrawItem+=(o,e)=>{using(var b=new SolidBrush(PanelColor))e.Graphics.FillRectangle(b,e.Bounds);int i=e.Index>=0?e.Index:c.SelectedIndex;if(i>=0)using(var b=new SolidBrush(Ink))e.Graphics.DrawString(c.Items[i].ToString(),c.Font,b,e.Bounds.X+8,e.Bounds.Y+8);};c.Items.AddRange(items);c.SelectedIndex=0;return c;}
     void Status(string s){if(!closing)state.Text=s;}
     static void OpenBrowser(string url){try{Process.Start(url);}catch(System.ComponentModel.Win32Exception){Process.Start("xdg-open",url);}} // Mono 6.8 hands no URL to xdg-open itself
     string KeyName(){return ((cfg.Mods&Native.MOD_CONTROL)!=0?"Ctrl + ":"")+((cfg.Mods&Native.MOD_ALT)!=0?"Alt + ":"")+((cfg.Mods&Native.MOD_SHIFT)!=0?"Shift + ":"")+((Keys)cfg.Key).ToString();}
     void RefreshHotkey(){hotkey.Text="입력 방식: "+(cfg.Physical?"키보드 (게임 한/영 상태 확인)":"일반 문자")+" · "+KeyName()+" · Esc 중지 · Enter 직접 전송";}
     void Save(){Directory.CreateDirectory(Dir);File.WriteAllText(FilePath,Json.Serialize(cfg),Encoding.UTF8);}
-    async Task Translate(){if(translating)return;string s=NormalizeLines(source.Text);int from=this.from.SelectedIndex,to=this.to.SelectedIndex;if(s.Length==0){Status("위쪽 원문 칸에 번역할 문장을 입력하세요.");return;}if(from==to){Status("서로 다른 언어를 선택하세요.");return;}long token=++translationToken;translating=true;translate.Enabled=false;result.Clear();try{Status("구글 번역 결과를 기다리고 있습니다…");await OpenGoogle(true,false);if(!browserReady)throw new Exception("구글 번역창을 열지 못했습니다.");string expected=GoogleUrl();for(int i=0;i<267;i++){if(closing||token!=translationToken)return;if(NormalizeLines(source.Text)!=s||this.from.SelectedIndex!=from||this.to.SelectedIndex!=to){Status("원문 또는 언어가 변경되어 결과를 적용하지 않았습니다. 다시 번역하세요.");return;}if(navigationDone && web.CoreWebView2.Source==expected){string typedJsonNow=await web.CoreWebView2.ExecuteScriptAsync("document.querySelector('textarea')?.value || ''");string later=Json.Deserialize<string>(typedJsonNow)??"";string got=await ReadGoogleResult();
+    async Task Translate(){if(translating)return;string s=NormalizeLines(source.Text);int from=this.from.SelectedIndex,to=this.to.SelectedIndex;if(s.Length==0){Status("위쪽 원문 칸에 번역할 문장을 입력하세요.");return;}if(from==to){Status("서로 다른 언어를 선택하세요.");return;}long token=++translationToken;translating=true;translate.Enabled=false;result.Clear();try{Status("구글 번역 결과를 기다리고 있습니다…");await OpenGoogle(true,false);if(!browserReady)throw new Exception("구글 번역창을 열지 못했습니다.");string expected=GoogleUrl();for(int i=0;i<267;i++){if(closing||token!=translationToken)return;if(NormalizeLines(source.Text)!=s||this.from.SelectedIndex!=from||this.to.SelectedIndex!=to){Status("원문 또는 언어가 변경되어 결과를 적용하지 않았습니다. 다시 번역하세요.");return;}if(navigationDone && web.CoreWebView2.Source==expected){string later=Json.Deserialize<string>(await web.CoreWebView2.ExecuteScriptAsync("document.querySelector('textarea')?.value || ''"))??"";string got=await ReadGoogleResult();
                 if(NormalizeLines(later)==s && got.Length>0){result.Text=got;webForm.Hide();Status("번역 완료 · 결과를 확인한 뒤 입력할 창에서 "+KeyName()+"를 누르세요.");return;}}await Task.Delay(150);}throw new Exception("번역 대기 시간이 초과됐습니다. 구글 창을 확인한 뒤 다시 시도하세요.");
             }catch(Exception e){if(!closing)Status(e.Message);}finally{translating=false;if(!closing)translate.Enabled=true;}}
     public static string RemoveVietnameseMarks(string text)
@@ -319,7 +319,7 @@ class Translator : Form {
         return chars.ToString().Normalize(NormalizationForm.FormC);
     }
     string TypingText(){return Prepare(cfg.StripVietnamese && to.SelectedIndex==3 ? RemoveVietnameseMarks(result.Text) : result.Text);}
-    public static string Prepare(string t){return System.Text.RegularExpressions.Regex.Replace(t,@"[\s\p{Cc}]+"," ").Trim();}
+    public static string Prepare(string t){return Regex.Replace(t,@"[\s\p{Cc}]+"," ").Trim();}
     bool TargetAlive(){uint pid;return target!=IntPtr.Zero&&Native.IsWindow(target)&&Native.GetWindowThreadProcessId(target,out pid)!=0&&pid==targetPid;}
     void Tick(){if(closing)return;bool wanted=inputEnabled&&!sending;if(wanted&&!registered&&!registrationAttempted){registrationAttempted=true;registered=Native.RegisterHotKey(Handle,1,(uint)(cfg.Mods|Native.MOD_NOREPEAT),(uint)cfg.Key);if(!registered){inputEnabled=false;RefreshInputButton();Status("단축키가 다른 프로그램과 충돌합니다. 설정에서 변경하세요.");}}if(!wanted&&registered){Native.UnregisterHotKey(Handle,1);registered=false;registrationAttempted=false;}}
     protected override void WndProc(ref Message m){if(m.Msg==Native.WM_HOTKEY&&m.WParam.ToInt32()==1&&inputEnabled&&!sending){IntPtr h=Native.GetForegroundWindow();uint pid;Native.GetWindowThreadProcessId(h,out pid);string text=TypingText();if(h==IntPtr.Zero||pid==(uint)Process.GetCurrentProcess().Id){Status("외부 프로그램의 글 입력칸을 클릭한 뒤 "+KeyName()+"를 누르세요.");}else if(text.Length==0||text.Length>500){Status("입력할 문장을 1~500자로 준비해 주세요.");SystemSounds.Beep.Play();}else{Status("단축키 감지됨 · 입력을 준비합니다.");target=h;targetPid=pid;targetLabel.Text="입력 대상: "+Native.Title(target);StartTyping(text);}}base.WndProc(ref m);}
@@ -327,7 +327,7 @@ class Translator : Form {
             Status("입력 시작 · "+(cfg.Physical?"키보드 스캔코드":"일반 문자"));await Task.Delay(150);
             foreach(char c in text){CheckTarget();if(Native.Down((int)Keys.ShiftKey)||Native.Down((int)Keys.ControlKey)||Native.Down((int)Keys.Menu))throw new Exception("다른 조합키가 눌려 입력을 중지했습니다.");
                 var inputs=cfg.Physical?Native.PhysicalInputs(c):Native.Inputs(c);
-                if((int)Native.SendInput((uint)inputs.Length,inputs,Marshal.SizeOf(typeof(Native.INPUT)))!=inputs.Length)throw new Exception("대상 창에서 입력이 허용되지 않았습니다. 입력 차단을 우회하지 않습니다.");
+                if(Native.SendInput((uint)inputs.Length,inputs,Marshal.SizeOf(typeof(Native.INPUT)))!=inputs.Length)throw new Exception("대상 창에서 입력이 허용되지 않았습니다. 입력 차단을 우회하지 않습니다.");
                 sent++;await Task.Delay(cfg.Interval);}
             Status(sent+"자 입력 요청을 보냈습니다. 게임에서 결과 확인 후 Enter를 직접 누르세요.");
         }catch(Exception e){Status(e.Message+" (진행 "+sent+"자)");}
@@ -355,5 +355,5 @@ class Translator : Form {
 }
 
 class GoogleHostForm:Form{
-    protected override CreateParams CreateParams{get{var p=base.CreateParams;p.ExStyle&=~(int)Native.WS_EX_TOOLWINDOW;return p;}}
+    protected override CreateParams CreateParams{get{var p=base.CreateParams;p.ExStyle&=~Native.WS_EX_TOOLWINDOW;return p;}}
 }
